@@ -13,15 +13,15 @@ using System.Runtime.CompilerServices;
 
 namespace Resto.Front.Api.SyveTor
 {
-    internal class Response
-    {
-        public HttpStatusCode Code { get; set; }
-        public string Message { get; set; }
-        public Response(HttpStatusCode code, string message) { Code = code; Message = message; }
-    };
-
     public class IikoWaiterConnector : IDisposable
     {
+        internal class Response
+        {
+            public HttpStatusCode Code { get; set; }
+            public string Message { get; set; }
+            public Response(HttpStatusCode code, string message) { Code = code; Message = message; }
+        };
+
         public static String url = "http://+:" + Settings.Default.HttpServerPort + "/";
         public static HttpListener listener;
 

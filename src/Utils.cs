@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace Resto.Front.Api.SyveTor
 {
-    public class Utils
+    public static class Utils
     {
         /// <summary>
         /// Returns the price the gift item is charged at, not the discount amount. Percent 20 on
@@ -45,7 +45,7 @@ namespace Resto.Front.Api.SyveTor
             return giftPrice;
         }
 
-        public static string ToAbbreviation(TimeZone theTimeZone)
+        public static string ToAbbreviation(this TimeZone theTimeZone)
         {
             // Builds an abbreviation from the capital letters of the standard name, e.g. "Russian
             // Standard Time" becomes "RST".
