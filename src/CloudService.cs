@@ -315,7 +315,7 @@ namespace Resto.Front.Api.SyveTor
                 // order's local data is still dropped.
                 if (order.Payments != null)
                 {
-                    var restrictedPayment = order.Payments.FirstOrDefault(p => Settings.Default.RestrictedPaymentIds.Contains(p.Id.ToString()));
+                    var restrictedPayment = order.Payments.FirstOrDefault(p => Settings.Default.RestrictedPaymentIds.Contains(p.Type.Id.ToString()));
                     if (restrictedPayment != null)
                     {
                         PluginContext.Log.Error($"Order will NOT be closed, because restricted payment id was found: {restrictedPayment}");
@@ -405,7 +405,7 @@ namespace Resto.Front.Api.SyveTor
             if (Settings.Default.GiftCode.Contains(gift.ItemId) && order.ResultSum < Settings.Default.GiftMinSum)
             {
                 PluginContext.Operations.AddErrorMessage(String.Format(StringsI18N.GiftMinSumError, gift.ItemId, Settings.Default.GiftMinSum), "SyveTor", null);
-                throw new Exception(String.Format(StringsI18N.GiftMinSumError, Settings.Default.GiftCode, Settings.Default.GiftMinSum));
+                throw new Exception(String.Format(StringsI18N.GiftMinSumError, gift.ItemId, Settings.Default.GiftMinSum));
             }
 
             if (guest == null)

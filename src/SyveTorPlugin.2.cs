@@ -57,6 +57,11 @@ namespace Resto.Front.Api.SyveTor
                 var instance = (IGiftFlow)Activator.CreateInstance(type);
                 FlowProcessors.Add(instance.GetFlowType(), instance);
             }
+            var configuration = new ConfigurationService();
+            _subscriptions.Push(configuration);
+            if (!configuration.LoadConfiguration())
+                PluginContext.Operations.AddErrorMessage(StringsI18N.NoConfiguration, "SyveTor");
+
             PluginContext.Log.Info("Supported gifts flows: " + $"{string.Join(", ", FlowProcessors.Keys)}");
             PluginContext.Log.Info("Current selected gifts flow: " + Properties.Settings.Default.Flow);
 
