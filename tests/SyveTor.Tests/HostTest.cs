@@ -72,8 +72,14 @@ namespace Resto.Front.Api.SyveTor.Tests
         {
             _hosts.ForEach(h => h.StopPlugin());
             Cloud.Dispose();
-            if (Directory.Exists(DataDirectory))
+            try
+            {
                 Directory.Delete(DataDirectory, true);
+            }
+            catch (IOException)
+            {
+                // A stopped listener may still log its end; the directory is a temporary one.
+            }
         }
     }
 }
