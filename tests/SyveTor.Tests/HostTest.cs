@@ -34,10 +34,20 @@ namespace Resto.Front.Api.SyveTor.Tests
         }
 
         /// <summary>
-        /// A host with front.json's data, changed by the test, that has started the plug-in; the
-        /// plug-in of an earlier host is stopped first, as it keeps statics and a port.
+        /// A host with front.json's data, changed by the test, that has started the plug-in.
         /// </summary>
         protected FrontHost Start(Action<FrontData> change = null)
+        {
+            var host = NewHost(change);
+            host.StartPlugin();
+            return host;
+        }
+
+        /// <summary>
+        /// A host that has not started the plug-in yet; the plug-in of an earlier host is stopped
+        /// first, as it keeps statics and a port.
+        /// </summary>
+        protected FrontHost NewHost(Action<FrontData> change = null)
         {
             _hosts.ForEach(h => h.StopPlugin());
             var data = JsonConvert.DeserializeObject<FrontData>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "front.json")));
@@ -47,7 +57,6 @@ namespace Resto.Front.Api.SyveTor.Tests
             // The waiter listener is an async void loop that ends when the plug-in stops; started
             // outside xunit's context, the test does not wait for it before its Dispose.
             SynchronizationContext.SetSynchronizationContext(null);
-            host.StartPlugin();
             return host;
         }
 

@@ -27,7 +27,9 @@ namespace Resto.Front.Api.SyveTor.Tests
             Assert.Contains("NOTICE: " + StringsI18N.PluginStarted, host.Messages);
             Assert.Equal("SyveTor", SyveTorPlugin.Payment.Name);
 
-            Assert.Throws<InvalidOperationException>(() => Start(d => d.PaymentTypes.ForEach(t => t.PaymentSystemKey = null)));
+            var unbound = NewHost(d => d.PaymentTypes.ForEach(t => t.PaymentSystemKey = null));
+            Assert.Throws<InvalidOperationException>(unbound.StartPlugin);
+            Assert.Contains("ERROR: " + StringsI18N.LPPaymentNotRegistred, unbound.Messages);
         }
 
         [Fact]
