@@ -221,7 +221,8 @@ namespace Resto.Front.Api.SyveTor.Host
                         foreach (var word in words.Skip(1))
                         {
                             var parts = word.Split('x');
-                            order.ItemList.Add(new ProductItem { Product = FindProduct(parts[0]), Price = FindProduct(parts[0]).Price, Amount = parts.Length > 1 ? decimal.Parse(parts[1], CultureInfo.InvariantCulture) : 1 });
+                            var product = FindProduct(parts[0]);
+                            order.ItemList.Add(new ProductItem { Product = product, Price = product.Price, Amount = parts.Length > 1 ? decimal.Parse(parts[1], CultureInfo.InvariantCulture) : 1 });
                         }
                         Orders.Add(order);
                         _out.WriteLine($"order {order.Number} id {order.Id} guest {order.Guests[0].Id} sum {order.ResultSum}");
