@@ -81,13 +81,18 @@ namespace Resto.Front.Api.SyveTor.Tests
         {
             _hosts.ForEach(h => h.StopPlugin());
             Cloud.Dispose();
-            try
+            // The host writes its log under a lock on this same string, so a stopped listener that
+            // still logs its end never finds the directory gone between creating and writing it.
+            lock (DataDirectory)
             {
-                Directory.Delete(DataDirectory, true);
-            }
-            catch (IOException)
-            {
-                // A stopped listener may still log its end; the directory is a temporary one.
+                try
+                {
+                    Directory.Delete(DataDirectory, true);
+                }
+                catch (IOException)
+                {
+                    // A stopped listener may still log its end; the directory is a temporary one.
+                }
             }
         }
     }
