@@ -142,13 +142,13 @@ namespace Resto.Front.Api.SyveTor
                 // response body is parsed whatever the status code.
                 var jsonResponse = _client.SendAsync(requestMessage).Result.Content.ReadAsStringAsync().Result;
                 PluginContext.Log.Info("<------ " + Url + ": " + jsonResponse);
-                return JsonConvert.DeserializeObject<T>(jsonResponse);
+                return JsonConvert.DeserializeObject<T>(jsonResponse) ?? new T();
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error("Convert exception: " + ex.Message);
-                // On any failure callers get a default T with empty fields instead of an
-                // exception, so they must check fields for null.
+                // On any failure, as for an empty body above, callers get a default T with empty
+                // fields instead of an exception, so they must check fields for null.
                 return new T();
             }
         }

@@ -49,18 +49,21 @@ namespace Resto.Front.Api.SyveTor
 
             PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(action =>
             {
-                // The split event can arrive more than once for the same original order; only the
-                // first one is recorded.
-                if (_splittedOrders.Where(i => i.OriginalOrderId.Equals(action.Item1.Id)).Any()) //Already processed
-                    return;
-
-                PluginContext.Log.Info($"Order #{action.Item1.Id} has been splitted to new orders");
-                _splittedOrders.Add(new Utils.SplittedOrdersData.Info()
+                lock (this)
                 {
-                    Added = DateTime.Now,
-                    OriginalOrderId = action.Item1.Id,
-                    SplittedOrderIds = action.Item2
-                });
+                    // The split event can arrive more than once for the same original order; only the
+                    // first one is recorded.
+                    if (_splittedOrders.Where(i => i.OriginalOrderId.Equals(action.Item1.Id)).Any()) //Already processed
+                        return;
+
+                    PluginContext.Log.Info($"Order #{action.Item1.Id} has been splitted to new orders");
+                    _splittedOrders.Add(new Utils.SplittedOrdersData.Info()
+                    {
+                        Added = DateTime.Now,
+                        OriginalOrderId = action.Item1.Id,
+                        SplittedOrderIds = action.Item2
+                    });
+                }
             });
 
             PluginContext.Log.Info("Observers subscribed");
@@ -82,7 +85,13 @@ namespace Resto.Front.Api.SyveTor
         /// Returns the split record whose new orders include this id, or null if this order did not
         /// come from a split.
         /// </summary>
-        public Utils.SplittedOrdersData.Info CheckSplitted(Guid id) => _splittedOrders.FirstOrDefault(i => i.SplittedOrderIds.Contains(id));
+        public Utils.SplittedOrdersData.Info CheckSplitted(Guid id)
+        {
+            lock (this)
+            {
+                return _splittedOrders.FirstOrDefault(i => i.SplittedOrderIds.Contains(id));
+            }
+        }
 
         public QrCodeStatus SendQrCode(IOrder order, IOrderGuestItem guest, IOperationService operationService, string qrcode)
         {
@@ -139,15 +148,13 @@ namespace Resto.Front.Api.SyveTor
 
                     // With no response or no messages the caller is told to cancel; with messages,
                     // their texts are joined one per line and shown instead.
-                    if (response == null || response.Messages == null)
+                    if (response == null || response.Messages == null || response.Messages.Count == 0)
                     {
                         errorMessage = StringsI18N.NoAnswerFromLP;
                         errorCancel = true;
                     }
                     else
                     {
-                        // Aggregate throws on an empty sequence, so a non-null but empty message
-                        // list fails here.
                         errorMessage = response.Messages
                        .Select(m => m.Text)
                        .Aggregate((x, y) => x + "\n" + y);
@@ -221,11 +228,11 @@ namespace Resto.Front.Api.SyveTor
                                 return new QrCodeStatus(false, false, e.Message);
                             }
 
-                            if (itemAdded)
+                            if (itemAdded && gift.Discounts?.Count > 0)
                             {
                                 // Only the first discount of each gift is kept, and only the first
                                 // time that item id appears for the order; later duplicates keep
-                                // the earlier discount. A gift with no discounts throws here.
+                                // the earlier discount. A gift with no discounts is not kept.
                                 if (!_giftInOrders.TryGetValue(orderId, out var value))
                                 {
                                     _giftInOrders.Add(orderId, new Dictionary<string, Discount> { { gift.ItemId, gift.Discounts.ElementAt(0) } });
@@ -250,10 +257,10 @@ namespace Resto.Front.Api.SyveTor
                             amount = amountByMaxPercent;
                         }
                         // After the percent cap, at least MinCashPayment must remain unpaid by
-                        // points; if ResultSum is below MinCashPayment the amount turns negative.
+                        // points; if ResultSum is below MinCashPayment the amount is zero.
                         if (order.ResultSum < amount + Settings.Default.MinCashPayment)
                         {
-                            amount = order.ResultSum - Settings.Default.MinCashPayment;
+                            amount = Math.Max(0, order.ResultSum - Settings.Default.MinCashPayment);
                         }
                         AddPaymentToOrder(operationService, editSession, order, amount);
                         // The transaction id is stored under the original order id so that the
@@ -288,8 +295,7 @@ namespace Resto.Front.Api.SyveTor
                     }
 
                     var res = "";
-                    // Messages is not null-checked on the accepted path.
-                    if (response.Messages.Count > 0)
+                    if (response.Messages?.Count > 0)
                     {
                         res = response.Messages.Select(m => m.Text).Aggregate((x, y) => x + "\n" + y);
 
@@ -390,7 +396,10 @@ namespace Resto.Front.Api.SyveTor
 
         public void RemoveFromTracking(Guid id)
         {
-            _trackingOrders.Remove(id);
+            lock (this)
+            {
+                _trackingOrders.Remove(id);
+            }
         }
 
         private bool AddGiftToOrder(IOperationService operationService, IEditSession editSession, IOrder order, IOrderGuestItem guest, MenuItem gift)

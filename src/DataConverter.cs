@@ -61,7 +61,7 @@ namespace Resto.Front.Api.SyveTor
                                 ItemId = modifier.Product.Number,
                                 Title = modifier.Product.Name,
                                 Price = modifier.Price,
-                                Quantity = (int)modifier.Amount
+                                Quantity = modifier.Amount
                             });
                         }
                         else
@@ -86,13 +86,13 @@ namespace Resto.Front.Api.SyveTor
                             ItemId = orderitem.Product.Number,
                             Title = orderitem.Product.Name,
                             Price = orderitem.Product.Price,
-                            Quantity = decimal.ToInt32(orderitem.Amount),
+                            Quantity = orderitem.Amount,
                             Modifiers = new List<Modifier>(),
                             Discounts = new List<Discount>()
                         };
                         foreach (var modifier in orderitem.AssignedModifiers)
                         {
-                            item.Modifiers.Add(new Modifier() { ItemId = modifier.Product.Number, Title = modifier.Product.Name, Price = modifier.Product.Price, Quantity = (int)modifier.Amount });
+                            item.Modifiers.Add(new Modifier() { ItemId = modifier.Product.Number, Title = modifier.Product.Name, Price = modifier.Product.Price, Quantity = modifier.Amount });
                         }
                         if (gifts.ContainsKey(orderitem.Product.Number) && orderitem.Price == Utils.CalculateGiftPrice(gifts[orderitem.Product.Number], orderitem.Product.Price))
                         {
@@ -144,7 +144,7 @@ namespace Resto.Front.Api.SyveTor
                                         ItemId = modifier.Product.Number,
                                         Title = modifier.Product.Name,
                                         Price = modifier.Product.Price,
-                                        Quantity = (int)modifier.Amount
+                                        Quantity = modifier.Amount
                                     });
                                 }
                             }
@@ -179,7 +179,7 @@ namespace Resto.Front.Api.SyveTor
                                         ItemId = modifier.Product.Number,
                                         Title = modifier.Product.Name,
                                         Price = modifier.Product.Price,
-                                        Quantity = (int)modifier.Amount
+                                        Quantity = modifier.Amount
                                     });
                                 }
                             }
@@ -195,7 +195,7 @@ namespace Resto.Front.Api.SyveTor
                                     ItemId = modifier.Product.Number,
                                     Title = modifier.Product.Name,
                                     Price = modifier.Product.Price,
-                                    Quantity = (int)modifier.Amount
+                                    Quantity = modifier.Amount
                                 });
                             }
                             result.Add(item);

@@ -110,7 +110,7 @@ namespace Resto.Front.Api.SyveTor
         private T Deserialize<T>(String content) where T : new()
         {
             try {
-                return JsonConvert.DeserializeObject<T>(content);
+                return JsonConvert.DeserializeObject<T>(content) ?? new T();
             } catch (Exception ex) {
                 PluginContext.Log.Error("Convert exception: " + ex.Message);
                 return new T();

@@ -105,7 +105,7 @@ namespace Resto.Front.Api.SyveTor
         {
             try
             {
-                return JsonConvert.DeserializeObject<T>(content);
+                return JsonConvert.DeserializeObject<T>(content) ?? new T();
             }
             catch (Exception ex)
             {

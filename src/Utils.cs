@@ -28,9 +28,8 @@ namespace Resto.Front.Api.SyveTor
                     else giftPrice = Properties.Settings.Default.GiftPrice;
                     break;
                 case Discount.TypeEnum.amount:
-                    // No lower bound is applied, so a discount larger than the item price yields a
-                    // negative price.
-                    giftPrice = itemPrice - Discount.Value;
+                    // A discount larger than the item price yields zero, not a negative price.
+                    giftPrice = Math.Max(0, itemPrice - Discount.Value);
                     break;
                 case Discount.TypeEnum.fixedPrice:
                     giftPrice = Discount.Value;
@@ -108,7 +107,7 @@ namespace Resto.Front.Api.SyveTor
             [JsonProperty("splittedOrders")]
             public HashSet<Info> SplittedOrders { get; set; }
 
-            public SplittedOrdersData() { }
+            public SplittedOrdersData() { SplittedOrders = new HashSet<Info>(); }
 
             public SplittedOrdersData(HashSet<Info> splittedOrders)
             {
@@ -156,8 +155,8 @@ namespace Resto.Front.Api.SyveTor
                 }
                 else
                 {
-                    // Assumes the file contains the "splittedOrders" list; if it is absent, the
-                    // resulting exception is caught below and the data is reset to empty.
+                    // A file without the "splittedOrders" list loads as empty; one whose list is
+                    // null throws, and the exception is caught below and the data reset to empty.
                     PluginContext.Log.Info("Loaded " + flowData.SplittedOrdersData.SplittedOrders.Count + " splitted order info items from datastore");
 
                     SplittedOrdersData.Info[] toDelete = flowData.SplittedOrdersData.SplittedOrders

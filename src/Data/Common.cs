@@ -85,7 +85,7 @@ namespace Resto.Front.Api.SyveTor.Data
         public decimal? Price { get; set; }
 
         [JsonProperty("quantity")]
-        public int Quantity { get; set; }
+        public decimal Quantity { get; set; }
 
         [JsonProperty("modifiers")]
         public List<Modifier> Modifiers { get; set; }

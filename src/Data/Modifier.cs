@@ -16,6 +16,6 @@ namespace Resto.Front.Api.SyveTor.Data
         public decimal? Price { get; set; }
 
         [JsonProperty("quantity")]
-        public int Quantity { get; set; }
+        public decimal Quantity { get; set; }
     }
 }

@@ -26,7 +26,9 @@ namespace Resto.Front.Api.SyveTor.GiftsFlow
             }
 
             var item = editSession.AddOrderProductItem(gift.Quantity == 0 ? 1 : gift.Quantity, product, order, guest);
-            editSession.ChangeOrderItemPrice(Utils.CalculateGiftPrice(gift.Discounts.ElementAt(0), product.Price), item, order);
+            // A gift with no discount keeps the product's price.
+            if (gift.Discounts?.Count > 0)
+                editSession.ChangeOrderItemPrice(Utils.CalculateGiftPrice(gift.Discounts.ElementAt(0), product.Price), item, order);
             return true;
         }
     }

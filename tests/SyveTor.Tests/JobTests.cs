@@ -64,6 +64,28 @@ namespace Resto.Front.Api.SyveTor.Tests
 
             host.Input = new StringReader("");
             Assert.Throws<PaymentActionFailedException>(() => new SyveTorPaymentProcessor().CollectData(unknown.Id, SyveTorPlugin.Payment.Id, null, host, host, null));
+
+            // 100 points offered on 150: capped to 75, then to nothing, as 150 is below MinCashPayment.
+            Customer("Boris").Points = 100;
+            Assert.Equal(0m, SyveTorPayment(OrderAndPay(host, "1001", "qr GUEST-BORIS")).Sum);
+
+            using (var cloud = new ScriptedCloud("http://localhost:15081/"))
+            {
+                Settings.Default.BaseUrl = "http://localhost:15081/api";
+                // No salt, then a refusal without messages: both read as no answer.
+                OrderAndPay(host, "1002", "code 1111");
+                cloud.Answers["one-time-salt"] = "{\"saltId\": 1, \"salt\": \"s\"}";
+                cloud.Answers["qr-code"] = "{\"accepted\": false, \"messages\": []}";
+                OrderAndPay(host, "1002", "code 1111");
+                Assert.Equal(2, host.Messages.Count(m => m == "ERROR: " + StringsI18N.NoAnswerFromLP));
+
+                // Accepted without messages, with a gift that has no discount: added at its price.
+                var errors = host.Messages.Count(m => m.StartsWith("ERROR"));
+                cloud.Answers["qr-code"] = "{\"accepted\": true, \"menuItems\": [{\"itemId\": \"3001\", \"discounts\": []}]}";
+                var bare = OrderAndPay(host, "1002", "code 1111");
+                Assert.Equal(250m, bare.ItemList.OfType<ProductItem>().Single(i => i.Product.Number == "3001").Price);
+                Assert.Equal(errors, host.Messages.Count(m => m.StartsWith("ERROR")));
+            }
         }
 
         [Fact]
@@ -72,8 +94,11 @@ namespace Resto.Front.Api.SyveTor.Tests
             var host = Start();
             host.Execute("order 1001x2 1002");
             var order = host.Orders.Single();
-            using (var client = new HttpClient())
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
             {
+                // A body that holds no request is answered, and the listener goes on serving.
+                Assert.Equal(HttpStatusCode.InternalServerError, client.PostAsync(WaiterUrl, new StringContent("null")).Result.StatusCode);
+
                 HttpResponseMessage Post(Guid orderId) => client.PostAsync(WaiterUrl, new StringContent(JsonConvert.SerializeObject(new IikoWaiterRequest { OrderId = orderId, ClientId = order.Guests[0].Id, QrCode = "1111" }), Encoding.UTF8)).Result;
 
                 var known = Post(order.Id);
@@ -140,10 +165,12 @@ namespace Resto.Front.Api.SyveTor.Tests
         public void RestartKeepsTrackedOrdersAndDropsOldSplitRecords()
         {
             var host = Start();
+            // The first start finds no split file and writes an empty list.
+            var splitFile = Path.Combine(DataDirectory, "syvetor-splitted-orders.json");
+            Assert.NotNull(JsonConvert.DeserializeObject<Utils.SplittedOrdersData>(File.ReadAllText(splitFile)).SplittedOrders);
             var order = OrderAndPay(host, "1001x2 1002", "qr GUEST-ANNA");
             host.StopPlugin();
 
-            var splitFile = Path.Combine(DataDirectory, "syvetor-splitted-orders.json");
             var records = new Utils.SplittedOrdersData(new HashSet<Utils.SplittedOrdersData.Info>
             {
                 new Utils.SplittedOrdersData.Info { Added = DateTime.Now.AddDays(-3), OriginalOrderId = Guid.NewGuid(), SplittedOrderIds = new[] { Guid.NewGuid() } },

@@ -65,15 +65,18 @@ namespace Resto.Front.Api.SyveTor.Tests
                 CommonModifiers = new List<IOrderModifierItem> { new Modifier { Product = Product("6", 50), Amount = 1 } }
             };
             var secondaryOnly = new Compound { SecondaryComponent = new Component { Product = Product("7", 280), Price = 280 } };
+            var weighed = Item("8", 400);
+            weighed.Amount = 0.35m;
             var order = new OrderDTO
             {
-                Items = new List<IOrderRootItem> { soup, bread, deleted, halves, secondaryOnly },
+                Items = new List<IOrderRootItem> { soup, bread, deleted, halves, secondaryOnly, weighed },
                 Combos = new List<IOrderCombo> { new Combo { Name = "Lunch", Price = 110, Amount = 1, OrderRootItemsByGroups = new Dictionary<Guid, Guid> { { Guid.NewGuid(), soup.Id }, { Guid.NewGuid(), bread.Id } } } }
             };
 
             var items = DataConverter.ConvertItemsFromOrder(order, new Dictionary<string, Discount>());
 
-            Assert.Equal(new[] { "Lunch", "4", "7" }, items.Select(i => i.ItemId));
+            Assert.Equal(new[] { "Lunch", "4", "7", "8" }, items.Select(i => i.ItemId));
+            Assert.Equal(0.35m, items[3].Quantity);
             Assert.Equal(new[] { "1", "2" }, items[0].Modifiers.Select(m => m.ItemId));
             Assert.Equal(new[] { "6" }, items[1].Modifiers.Select(m => m.ItemId));
             Assert.Empty(items[2].Modifiers);
