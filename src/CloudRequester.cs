@@ -104,9 +104,9 @@ namespace Resto.Front.Api.SyveTor
             var provider = new TripleDESCryptoServiceProvider();
             var bytes = Convert.FromBase64String(APIKey);
             var stream = new MemoryStream();
-            var stream2 = new CryptoStream(stream, provider.CreateDecryptor(SHARED_KEY, SHARED_VECTOR), CryptoStreamMode.Write);
-            stream2.Write(bytes, 0, bytes.Length);
-            stream2.FlushFinalBlock();
+            var cryptoStream = new CryptoStream(stream, provider.CreateDecryptor(SHARED_KEY, SHARED_VECTOR), CryptoStreamMode.Write);
+            cryptoStream.Write(bytes, 0, bytes.Length);
+            cryptoStream.FlushFinalBlock();
             return Encoding.UTF8.GetString(stream.ToArray());
         }
 

@@ -18,17 +18,17 @@ namespace Resto.Front.Api.SyveTor
             _client.Timeout = System.TimeSpan.FromSeconds(Settings.Default.Timeout);
         }
 
-        private static readonly string _API = Settings.Default.ConfigUrl;
+        private static readonly string _configUrl = Settings.Default.ConfigUrl;
 
         public ConfigurationResponse SendConfigurationRequest(string identifier)
         {
 
-            PluginContext.Log.Info($"Requesting configuration from {_API}");
+            PluginContext.Log.Info($"Requesting configuration from {_configUrl}");
 
             var requestMessage = new HttpRequestMessage()
             {
                 Method = HttpMethod.Post,
-                RequestUri = new System.Uri(_API),
+                RequestUri = new System.Uri(_configUrl),
                 Headers =
                 {
                     { HttpRequestHeader.Accept.ToString(), "application/json" },
@@ -44,11 +44,11 @@ namespace Resto.Front.Api.SyveTor
             {
                 var res = _client.SendAsync(requestMessage).Result;
 
-                var set = res.Content.ReadAsStringAsync().Result;
+                var body = res.Content.ReadAsStringAsync().Result;
 
-                PluginContext.Log.Info($"Got answer from LP server ({set?.Length ?? 0} characters)");
+                PluginContext.Log.Info($"Got answer from LP server ({body?.Length ?? 0} characters)");
 
-                return JsonConvert.DeserializeObject<ConfigurationResponse>(set);
+                return JsonConvert.DeserializeObject<ConfigurationResponse>(body);
             }
             catch (Exception e)
             {

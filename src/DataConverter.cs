@@ -18,13 +18,13 @@ namespace Resto.Front.Api.SyveTor
             var result = new List<Data.MenuItem>();
             // Ids of order items that belong to a combo; the root-item pass skips these so a dish
             // inside a combo is never reported twice.
-            var isUsed = new List<Guid>();
+            var comboMemberIds = new List<Guid>();
 
             if (order.Combos != null && order.Combos.Count > 0)
             {
                 foreach (var combo in order.Combos)
                 {
-                    isUsed.AddRange(combo.OrderRootItemsByGroups.Select(a => a.Value));
+                    comboMemberIds.AddRange(combo.OrderRootItemsByGroups.Select(a => a.Value));
                     var item = new MenuItem
                     {
                         ItemId = combo.Name,
@@ -52,10 +52,10 @@ namespace Resto.Front.Api.SyveTor
                     {
                         // FirstOrDefault can return null when a combo group points at an item not
                         // in order.Items; the else branch below then calls GetType on it.
-                        var orpItem = order.Items.FirstOrDefault(a => a.Id == pair.Value);
-                        if (orpItem is IOrderProductItem)
+                        var memberItem = order.Items.FirstOrDefault(a => a.Id == pair.Value);
+                        if (memberItem is IOrderProductItem)
                         {
-                            var modifier = orpItem as IOrderProductItem;
+                            var modifier = memberItem as IOrderProductItem;
                             item.Modifiers.Add(new Modifier()
                             {
                                 ItemId = modifier.Product.Number,
@@ -66,7 +66,7 @@ namespace Resto.Front.Api.SyveTor
                         }
                         else
                         {
-                            PluginContext.Log.ErrorFormat("Unknown type {0}", orpItem.GetType().Name);
+                            PluginContext.Log.ErrorFormat("Unknown type {0}", memberItem.GetType().Name);
                         }
                     }
                     result.Add(item);
@@ -77,7 +77,7 @@ namespace Resto.Front.Api.SyveTor
                 if (!rootItem.Deleted)
                 {
                     // Skip members already reported under a combo.
-                    if (isUsed.Contains(rootItem.Id)) { continue; }
+                    if (comboMemberIds.Contains(rootItem.Id)) { continue; }
                     if (rootItem is IOrderProductItem)
                     {
                         var orderitem = rootItem as IOrderProductItem;

@@ -45,8 +45,8 @@ namespace Resto.Front.Api.SyveTor
                         System.IO.StreamReader reader = new System.IO.StreamReader(body, encoding);
                         string reqBody = reader.ReadToEnd();
                         PluginContext.Log.Info("Content: " + reqBody);
-                        var Request = Deserialize<IikoWaiterRequest>(reqBody);
-                        res = ProcessQrCode(Request.OrderId, Request.ClientId, Request.QrCode);
+                        var request = Deserialize<IikoWaiterRequest>(reqBody);
+                        res = ProcessQrCode(request.OrderId, request.ClientId, request.QrCode);
                     }
                 }
 

@@ -34,19 +34,19 @@ namespace Resto.Front.Api.SyveTor
                 var order = PluginContext.Operations.GetOrderById(OrderId);
                 if (order == null)
                 {
-                    var responseQQQCNull = (Response)($"Can't found order with id {OrderId}");
-                    responseQQQCNull.StatusCode = HttpStatusCode.InternalServerError;
+                    var orderNotFound = (Response)($"Can't found order with id {OrderId}");
+                    orderNotFound.StatusCode = HttpStatusCode.InternalServerError;
                     PluginContext.Log.Info($"Response to IikoWaiter: Can't found order with id {OrderId}");
-                    return responseQQQCNull;
+                    return orderNotFound;
                 }
 
                 var guestItem = order.Guests.SingleOrDefault(g => g.Id.Equals(ClientId));
                 if (guestItem == null)
                 {
-                    var response2QCNull = (Response)($"Can't found guest with id {ClientId}");
-                    response2QCNull.StatusCode = HttpStatusCode.InternalServerError;
+                    var guestNotFound = (Response)($"Can't found guest with id {ClientId}");
+                    guestNotFound.StatusCode = HttpStatusCode.InternalServerError;
                     PluginContext.Log.Info($"Response to IikoWaiter: Can't found guest with id {ClientId}");
-                    return response2QCNull;
+                    return guestNotFound;
                 }
 
 
