@@ -170,7 +170,7 @@ namespace Resto.Front.Api.SyveTor
                     // Only when no points payment was recorded is the plugin's payment item
                     // removed after a rejected code; an earlier accepted payment stays in the
                     // order.
-                    if (transactionIdFromOrder.Equals(Guid.Parse("00000000-0000-0000-0000-000000000000"))) //there's no PWP in the Order
+                    if (transactionIdFromOrder.Equals(Guid.Empty)) //there's no PWP in the Order
                     {
                         try
                         {
@@ -273,7 +273,7 @@ namespace Resto.Front.Api.SyveTor
                     // response and has none from before has any leftover plugin payment item
                     // removed in the same edit session.
                     var transactionIdFromOrder = _paymentOrdersTransactionIds.FirstOrDefault(p => p.Key.Equals(orderId)).Key;
-                    if (transactionIdFromOrder.Equals(Guid.Parse("00000000-0000-0000-0000-000000000000"))) //there's no PWP in the Order
+                    if (transactionIdFromOrder.Equals(Guid.Empty)) //there's no PWP in the Order
                     {
                         DeletePaymentFromOrder(operationService, editSession, order);
                     }

@@ -52,7 +52,7 @@ namespace Resto.Front.Api.SyveTor
             }
             catch (Exception e)
             {
-                PluginContext.Log.Error($@"Convert exception: " + e.Message);
+                PluginContext.Log.Error("Convert exception: " + e.Message);
                 return null;
             }
         }

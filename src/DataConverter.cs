@@ -204,7 +204,7 @@ namespace Resto.Front.Api.SyveTor
                     else
                     {
                         // Root items of other types are logged and left out of the result.
-                        PluginContext.Log.Info(rootItem.Id.ToString() + " " + rootItem.GetType().FullName.ToString());
+                        PluginContext.Log.Info(rootItem.Id.ToString() + " " + rootItem.GetType().FullName);
                     }
                 }
             }

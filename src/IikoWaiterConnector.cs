@@ -28,10 +28,9 @@ namespace Resto.Front.Api.SyveTor
         public async Task HandleIncomingConnections()
         {
             while (true) {
-                HttpListenerResponse response = null;
                 HttpListenerContext ctx = await listener.GetContextAsync();
                 HttpListenerRequest req = ctx.Request;
-                response = ctx.Response;
+                HttpListenerResponse response = ctx.Response;
                 PluginContext.Log.Info("Request from IikoWaiter: " + req.HttpMethod + " " + req.Url.ToString());
 
                 Response res = new Response(HttpStatusCode.NotFound, "Not found");
@@ -57,7 +56,6 @@ namespace Resto.Front.Api.SyveTor
                 response.StatusCode = (int)res.Code;
                 await response.OutputStream.WriteAsync(buf, 0, buf.Length);
                 response.Close();
-                response = null;
             }
         }
 

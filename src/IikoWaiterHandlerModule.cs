@@ -56,17 +56,17 @@ namespace Resto.Front.Api.SyveTor
                 Response response;
                 if (qrCodeStatus == null || qrCodeStatus.IsError)
                 {
-                    response = (Response)$"Invalid or empty answer from LP cloud";
+                    response = "Invalid or empty answer from LP cloud";
                     response.StatusCode = HttpStatusCode.InternalServerError;
                 }
                 else if (!qrCodeStatus.IsAccepted)
                 {
-                    response = (Response)Serialize(new IikoWaiterResponse(false, qrCodeStatus.Message));
+                    response = Serialize(new IikoWaiterResponse(false, qrCodeStatus.Message));
                     response.StatusCode = HttpStatusCode.BadRequest;
                 }
                 else
                 {
-                    response = (Response)Serialize(new IikoWaiterResponse(true, qrCodeStatus.Message));
+                    response = Serialize(new IikoWaiterResponse(true, qrCodeStatus.Message));
                     response.StatusCode = HttpStatusCode.OK;
                 }
 
